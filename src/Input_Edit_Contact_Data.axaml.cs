@@ -1,6 +1,6 @@
 /*
  * Edits contact rows in a SQLite file through this window's controls, one row at a time. The
- * chosen file path sits in one static field, and each operation opens and disposes its own
+ * chosen file path sits in DatabaseState, and each operation opens and disposes its own
  * connection. Open and Save As set that path. Save, Delete, New, Prior and Next each start with
  * EnsureDatabaseOpenAsync, which offers to create or open a file when no path is set. Save inserts
  * or updates depending on whether the read-only ID box is empty. Navigation picks the neighbouring
@@ -23,11 +23,16 @@ namespace CustomContactsMac.Views;
 public partial class Input_Edit_Contact_Data : Window
 {
     /// <summary>
-    /// Static, so the chosen path outlives this window and any later instance of the window starts
-    /// with the same database. Null or empty means no database is open, which
-    /// EnsureDatabaseOpenAsync and LoadEdgeContactAsync both test before touching the file.
+    /// Kept in DatabaseState, so the chosen path outlives this window, any later instance of the
+    /// window starts with the same database, and Browse/Print uses it too. Null or empty means no
+    /// database is open, which EnsureDatabaseOpenAsync and LoadEdgeContactAsync both test before
+    /// touching the file.
     /// </summary>
-    private static string? currentDatabasePath = null;
+    private static string? currentDatabasePath
+    {
+        get => DatabaseState.CurrentDatabasePath;
+        set => DatabaseState.CurrentDatabasePath = value;
+    }
 
     public Input_Edit_Contact_Data()
     {
