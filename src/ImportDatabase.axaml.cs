@@ -293,9 +293,9 @@ public partial class ImportDatabase : Window
                     hasValuesInColumn[column] = true;
             }
 
-            // A row whose only values sit under blank headings gives an empty dictionary and is
-            // not counted.
-            if (sourceValues.Count > 0)
+            // A row whose only values sit under blank headings has no filled value and is not
+            // counted.
+            if (sourceValues.Values.Any(v => !string.IsNullOrWhiteSpace(v)))
                 _sourceRecords.Add(sourceValues);
         }
 
