@@ -10,7 +10,12 @@ using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Microsoft.Data.Sqlite;
+using NPOI.HSSF.UserModel;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
+using System.IO.Compression;
 using System.Reflection;
+using System.Xml.Linq;
 using CustomContactsMac.Tests;
 
 [assembly: AvaloniaTestApplication(typeof(Harness))]
@@ -64,6 +69,49 @@ public static class Harness
         return rows;
     }
 
+    /// <summary>
+    /// A file named name holding the rows in the format its extension names: .csv or .tsv with
+    /// every value quoted, .xls or .xlsx through NPOI, or .ods as a zip with content.xml.
+    /// </summary>
+    public static string Sheet(string name, params string[][] rows)
+    {
+        string path = Temp(name);
+        string extension = Path.GetExtension(name);
+        if (extension is ".csv" or ".tsv")
+        {
+            string delimiter = extension == ".csv" ? "," : "\t";
+            File.WriteAllLines(path, rows.Select(row => string.Join(delimiter, row.Select(v => $"\"{v}\""))));
+        }
+        else if (extension == ".ods")
+        {
+            XNamespace office = "urn:oasis:names:tc:opendocument:xmlns:office:1.0";
+            XNamespace table = "urn:oasis:names:tc:opendocument:xmlns:table:1.0";
+            XNamespace text = "urn:oasis:names:tc:opendocument:xmlns:text:1.0";
+            var content = new XElement(office + "document-content",
+                new XElement(office + "body", new XElement(office + "spreadsheet", new XElement(table + "table",
+                    rows.Select(row => new XElement(table + "table-row", row.Select(v =>
+                        new XElement(table + "table-cell", new XElement(text + "p", v)))))))));
+            using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+            using var entry = zip.CreateEntry("content.xml").Open();
+            content.Save(entry);
+        }
+        else
+        {
+            IWorkbook book = extension == ".xls" ? new HSSFWorkbook() : new XSSFWorkbook();
+            var sheet = book.CreateSheet("Contacts");
+            for (int r = 0; r < rows.Length; r++)
+            {
+                var row = sheet.CreateRow(r);
+                for (int c = 0; c < rows[r].Length; c++)
+                    if (rows[r][c] != "")
+                        row.CreateCell(c).SetCellValue(rows[r][c]);
+            }
+            using var file = File.Create(path);
+            book.Write(file);
+        }
+        return path;
+    }
+
     public static string Temp(string name)
     {
         string folder = Path.Combine(Path.GetTempPath(), "contacts-tests", Guid.NewGuid().ToString("N"));
@@ -83,8 +131,9 @@ public static class Harness
         return window;
     }
 
+    /// <summary>The first button with this caption or this name.</summary>
     public static Button Button(this Window window, string caption) =>
-        window.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == caption);
+        window.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == caption || b.Name == caption);
 
     public static T Find<T>(this Window window, string name) where T : Control =>
         window.FindControl<T>(name)!;
