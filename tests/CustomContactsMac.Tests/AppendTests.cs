@@ -76,10 +76,9 @@ public class AppendTests
         window.Click("Append");
         window.Answer("OK");
 
-        DatabaseState.CurrentDatabasePath = window.Find<TextBox>("txtOutputDatabase").Text;
-        var browse = Open<Output_Contact_Data>("Browse / Print Database");
+        var browse = BrowsePrintTests.OpenWindow(window.Find<TextBox>("txtOutputDatabase").Text);
 
-        Assert.Equal(4, browse.Find<StackPanel>("ReportContent").Children.OfType<Border>().Count());
+        Assert.Equal(4, BrowsePrintTests.Shown(browse));
     }
 
     [AvaloniaFact]
@@ -140,13 +139,6 @@ public class AppendTests
     }
 
     [AvaloniaFact]
-    public void Home_shows_the_main_menu_and_closes_the_window()
-    {
-        var window = Open<AppendDatabase>("Append Another File to a Database");
-        var home = window.Owner!;
-        window.Click("Home");
-
-        Assert.False(window.IsVisible);
-        Assert.True(home.IsVisible);
-    }
+    public void Home_shows_the_main_menu_and_closes_the_window() =>
+        AssertHomeShowsTheMainMenu<AppendDatabase>("Append Another File to a Database");
 }

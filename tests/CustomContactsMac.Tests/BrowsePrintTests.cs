@@ -8,13 +8,13 @@ namespace CustomContactsMac.Tests;
 
 public class BrowsePrintTests
 {
-    private static Output_Contact_Data OpenWindow(string? database)
+    internal static Output_Contact_Data OpenWindow(string? database)
     {
         DatabaseState.CurrentDatabasePath = database;
         return Open<Output_Contact_Data>("Browse / Print Database");
     }
 
-    private static int Shown(Output_Contact_Data window) =>
+    internal static int Shown(Output_Contact_Data window) =>
         window.Find<StackPanel>("ReportContent").Children.OfType<Border>().Count();
 
     private static string ReportText(Output_Contact_Data window) =>

@@ -131,6 +131,20 @@ public static class Harness
         return window;
     }
 
+    /// <summary>
+    /// Opens a main menu window, clicks its Home button and checks that the main menu is shown and
+    /// the window closed.
+    /// </summary>
+    public static void AssertHomeShowsTheMainMenu<T>(string caption) where T : Window
+    {
+        var window = Open<T>(caption);
+        var home = window.Owner!;
+        window.Click("Home");
+
+        Assert.False(window.IsVisible);
+        Assert.True(home.IsVisible);
+    }
+
     /// <summary>The first button with this caption or this name.</summary>
     public static Button Button(this Window window, string caption) =>
         window.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == caption || b.Name == caption);

@@ -65,10 +65,7 @@ public class ImportTests
         window.Click("Create New Database", created);
         window.Answer("OK");
 
-        DatabaseState.CurrentDatabasePath = created;
-        var browse = Open<Output_Contact_Data>("Browse / Print Database");
-
-        Assert.Equal(2, browse.Find<StackPanel>("ReportContent").Children.OfType<Border>().Count());
+        Assert.Equal(2, BrowsePrintTests.Shown(BrowsePrintTests.OpenWindow(created)));
         Assert.Equal(["Bob|Bob works"], Rows(created, "SELECT Name, WhatTheyDo FROM Contacts WHERE ContactID = 2"));
     }
 
@@ -136,13 +133,6 @@ public class ImportTests
     }
 
     [AvaloniaFact]
-    public void Home_shows_the_main_menu_and_closes_the_window()
-    {
-        var window = Open<ImportDatabase>("Import Database");
-        var home = window.Owner!;
-        window.Click("Home");
-
-        Assert.False(window.IsVisible);
-        Assert.True(home.IsVisible);
-    }
+    public void Home_shows_the_main_menu_and_closes_the_window() =>
+        AssertHomeShowsTheMainMenu<ImportDatabase>("Import Database");
 }
