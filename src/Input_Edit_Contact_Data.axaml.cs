@@ -98,6 +98,11 @@ public partial class Input_Edit_Contact_Data : Window
                 CreateContactsTable(connection);
             }
 
+            // A shown ID belongs to the previous file, so opening another file drops it and the
+            // next Save inserts instead of overwriting the row with that ID in this one.
+            if (path != currentDatabasePath)
+                ContactIDTextBox.Clear();
+
             // Set only after the table step succeeds, so a failed open leaves the previously
             // chosen database active.
             currentDatabasePath = path;
@@ -307,7 +312,7 @@ private async Task<bool> EnsureDatabaseOpenAsync()
                 connection.CreateCommand();
 
             // The read-only ID box is the only sign that the form holds a saved row. It is empty
-            // after New, Delete or an empty table, and filled after a load or an insert.
+            // after New, Delete, Open or an empty table, and filled after a load or an insert.
             bool isNewRecord =
                 string.IsNullOrWhiteSpace(
                     ContactIDTextBox.Text);

@@ -65,6 +65,24 @@ public class InputEditTests
     }
 
     [AvaloniaFact]
+    public void Opening_another_database_does_not_save_over_its_row_with_the_shown_ID()
+    {
+        var window = OpenWindow();
+        string first = ContactsDb("first.db", "Ann");
+        string second = ContactsDb("second.db", "Zed");
+        window.Click("Open Database", first);
+        window.Answer("OK");
+        window.Click("Next Record  ▶");
+
+        window.Click("Open Database", second);
+        window.Answer("OK");
+        window.Click("Save Record");
+        window.Answer("OK");
+
+        Assert.Equal(new[] { "Zed", "Ann" }, Rows(second, "SELECT Name FROM Contacts ORDER BY ContactID"));
+    }
+
+    [AvaloniaFact]
     public void Records_are_inserted_updated_walked_with_wrap_and_deleted()
     {
         var window = OpenWindow();
