@@ -828,6 +828,9 @@ public partial class ImportDatabase : Window
         try
         {
             var importedCount = CreateAndPopulateDatabase(temporaryPath);
+            // A pooled connection keeps the temporary file open after disposal, and Windows
+            // refuses to move an open file, so the pools are cleared first.
+            SqliteConnection.ClearAllPools();
             // File.Move without overwrite throws if a file has appeared at the destination in the
             // meantime, and that is reported as an import failure.
             File.Move(temporaryPath, destinationPath);

@@ -51,6 +51,8 @@ public class ImportTests
         window.Click("Create New Database", created);
 
         Assert.Contains("2 records were imported.", window.Answer("OK"));
+        // Nothing keeps the created file open, which would make the move fail on Windows.
+        Assert.DoesNotContain(created, Directory.GetFiles("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget));
         Assert.Equal(["Lee, Ann|Acme", "Bob|"], Rows(created, "SELECT Name, Company FROM Contacts"));
     }
 
