@@ -34,6 +34,12 @@ public partial class Input_Edit_Contact_Data : Window
         set => DatabaseState.CurrentDatabasePath = value;
     }
 
+    /// <summary>
+    /// The file the shown ContactID belongs to. Open here, or Switch Database File in Browse/Print,
+    /// can change the shared path while an ID is shown, and EnsureDatabaseOpenAsync then drops it.
+    /// </summary>
+    private string? shownRecordPath;
+
     public Input_Edit_Contact_Data()
     {
         // Loads the XAML, which creates the named controls used below and connects each button's
@@ -97,11 +103,6 @@ public partial class Input_Edit_Contact_Data : Window
             {
                 CreateContactsTable(connection);
             }
-
-            // A shown ID belongs to the previous file, so opening another file drops it and the
-            // next Save inserts instead of overwriting the row with that ID in this one.
-            if (path != currentDatabasePath)
-                ContactIDTextBox.Clear();
 
             // Set only after the table step succeeds, so a failed open leaves the previously
             // chosen database active.
@@ -194,6 +195,10 @@ public partial class Input_Edit_Contact_Data : Window
                 }
             }
 
+            // The copy holds the shown record under the same ID.
+            if (shownRecordPath == currentDatabasePath)
+                shownRecordPath = targetPath;
+
             // Later operations now use the target file, and the previous file keeps its contents.
             currentDatabasePath = targetPath;
 
@@ -258,13 +263,20 @@ public partial class Input_Edit_Contact_Data : Window
     }
 
 /// <summary>
-/// Returns true at once when a path is set. Otherwise it asks the user to create a file (Yes,
-/// through Save As), open one (No) or do nothing (Cancel).
+/// Returns true when a path is set, after dropping an ID shown from another file. Otherwise it
+/// asks the user to create a file (Yes, through Save As), open one (No) or do nothing (Cancel).
 /// </summary>
 private async Task<bool> EnsureDatabaseOpenAsync()
 {
     if (!string.IsNullOrEmpty(currentDatabasePath))
+    {
+        // An ID shown from another file would make Save overwrite, or Delete remove, the row with
+        // that ID in this one, so it is dropped and the form counts as a new record.
+        if (shownRecordPath != currentDatabasePath)
+            ContactIDTextBox.Clear();
+
         return true;
+    }
 
     string choice = await ShowChoiceAsync(
         "No Database Open",
@@ -312,7 +324,8 @@ private async Task<bool> EnsureDatabaseOpenAsync()
                 connection.CreateCommand();
 
             // The read-only ID box is the only sign that the form holds a saved row. It is empty
-            // after New, Delete, Open or an empty table, and filled after a load or an insert.
+            // after New, Delete, a change of file or an empty table, and filled after a load or an
+            // insert.
             bool isNewRecord =
                 string.IsNullOrWhiteSpace(
                     ContactIDTextBox.Text);
@@ -448,6 +461,8 @@ private async Task<bool> EnsureDatabaseOpenAsync()
 
                 ContactIDTextBox.Text =
                     newId.ToString();
+
+                shownRecordPath = currentDatabasePath;
             }
             else
             {
@@ -709,6 +724,8 @@ private async Task<bool> EnsureDatabaseOpenAsync()
         // must still exist in the Contacts table, or the reader throws.
         ContactIDTextBox.Text =
             Get("ContactID", reader);
+
+        shownRecordPath = currentDatabasePath;
 
         NameTextBox.Text =
             Get("Name", reader);

@@ -65,10 +65,10 @@ public class InputEditTests
     }
 
     [AvaloniaFact]
-    public void Opening_another_database_does_not_save_over_its_row_with_the_shown_ID()
+    public void A_record_shown_from_another_file_is_not_saved_over_or_deleted_there()
     {
         var window = OpenWindow();
-        string first = ContactsDb("first.db", "Ann");
+        string first = ContactsDb("first.db", "Ann", "Amy");
         string second = ContactsDb("second.db", "Zed");
         window.Click("Open Database", first);
         window.Answer("OK");
@@ -78,8 +78,12 @@ public class InputEditTests
         window.Answer("OK");
         window.Click("Save Record");
         window.Answer("OK");
-
         Assert.Equal(new[] { "Zed", "Ann" }, Rows(second, "SELECT Name FROM Contacts ORDER BY ContactID"));
+
+        Open<Output_Contact_Data>("Browse / Print Database").Click("Switch Database File", first);
+        window.Click("Delete Record");
+        Assert.Contains("no saved record", window.Answer("OK"));
+        Assert.Equal(new[] { "Ann", "Amy" }, Rows(first, "SELECT Name FROM Contacts ORDER BY ContactID"));
     }
 
     [AvaloniaFact]
