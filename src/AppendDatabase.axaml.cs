@@ -634,8 +634,7 @@ public partial class AppendDatabase : Window
             while (reader.Read())
             {
                 // Column 1 of each table_info row holds the column name.
-                var columnName = reader.GetString(1);
-                columns.Add(columnName);
+                columns.Add(reader.GetString(1));
             }
 
             return columns.Contains("ContactID") &&

@@ -11,7 +11,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Layout;
-using CustomContactsMac.Views;
 using Avalonia.Media.Fonts;
 using System;
 using System.Diagnostics;

@@ -809,9 +809,7 @@ body {
     /// </summary>
     private async Task<bool> ChooseDatabaseAsync(string title)
     {
-        IStorageProvider storageProvider = StorageProvider;
-
-        IReadOnlyList<IStorageFile> files = await storageProvider.OpenFilePickerAsync(
+        IReadOnlyList<IStorageFile> files = await StorageProvider.OpenFilePickerAsync(
             new FilePickerOpenOptions
             {
                 Title = title,
